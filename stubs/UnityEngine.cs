@@ -36,17 +36,12 @@ namespace UnityEngine
         public static float unscaledTime { get; set; }
     }
 
+    // Where a label goes on screen; the console stand-in of GUI has no use for it.
     public readonly struct Rect
     {
         public Rect(float x, float y, float width, float height)
         {
-            this.x = x;
-            this.y = y;
-            this.width = width;
-            this.height = height;
         }
-
-        public readonly float x, y, width, height;
     }
 
     public static class GUI

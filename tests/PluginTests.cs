@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
-using PermanentCombo;
 using Reptile;
 using UnityEngine;
 using Xunit;
