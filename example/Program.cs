@@ -30,8 +30,9 @@ while ((line = Console.ReadLine()) != null)
                 player.DoTrick(float.Parse(words[1]));
                 break;
             case "wait":
-                Time.unscaledTime += float.Parse(words[1]);
-                player.RunComboTimeOut(float.Parse(words[1]));
+                float seconds = float.Parse(words[1]);
+                Time.unscaledTime += seconds;
+                player.RunComboTimeOut(seconds);
                 break;
             case "press":
                 Input.KeysDown.Add(Enum.Parse<KeyCode>(words[1]));
